@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace Utilities.Device
+{
+    public class NameServerSettings
+    {
+        public NameServerSettings(List<string> content)
+        {
+            Nameservers = SettingParserExtention.GetAllSettingValues(content);
+        }
+
+        public string Nameservers { get; private set; }
+    }
+}
