@@ -614,4 +614,84 @@ namespace org.jetbrains.kotlin.metadata.jvm
       AtLeastOnce = 2,
     }
   }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class Type : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class TypeParameter : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class Annotation : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class Class : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class Expression : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class Package : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class QualifiedNameTable : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
+
+  [global::ProtoBuf.ProtoContract()]
+  internal class StringTable : global::ProtoBuf.IExtensible
+  {
+    private global::ProtoBuf.IExtension __pbn__extensionData;
+
+    global::ProtoBuf.IExtension global::ProtoBuf.IExtensible.GetExtensionObject(bool createIfMissing) {
+      return global::ProtoBuf.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
+    }
+  }
 }

@@ -83,7 +83,7 @@ namespace Utilities.Device
         {
             var handler = IPChanged;
             // Any operation other than ADD is reported as "DELETE".
-            string op = returnData.operation == NativeMethods.FirmwareInterfaceOperation.ADD ? "ADD" : "DELETE";
+            string op = returnData.operation == NativeMethods.ChangeType.ADD ? "ADD" : "DELETE";
             if (handler != null)
             {
                 handler(this, new IPChangedEventArgs(op, returnData.InterfaceName, returnData.IPAdress));
