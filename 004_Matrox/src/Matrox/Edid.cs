@@ -246,6 +246,26 @@ namespace Matrox
             }
         }
 
+        /// <summary>
+        /// Returns the shell commands that write this EDID's bytes into the file on the device: one
+        /// printf per block, each byte as an octal escape, which both bash and dash honour.
+        /// </summary>
+        /// <param name="fileToLoad">The file to write on the device.</param>
+        public string[] CreateLinuxConsoleCommands(string fileToLoad)
+        {
+            List<string> commands = new List<string>();
+            for (int blockOffset = 0; blockOffset < this.edidData.Length; blockOffset += EdidBlockSize)
+            {
+                StringBuilder escapes = new StringBuilder();
+                for (int i = blockOffset; i < blockOffset + EdidBlockSize && i < this.edidData.Length; i++)
+                {
+                    escapes.Append('\\').Append(Convert.ToString(this.edidData[i], 8).PadLeft(3, '0'));
+                }
+                commands.Add("printf '" + escapes + "' " + (blockOffset == 0 ? "> " : ">> ") + fileToLoad);
+            }
+            return commands.ToArray();
+        }
+
         private const int EdidBlockSize = 128;
         private const int EdidChecksumOffset = 127;
         private byte[] edidData;

@@ -1,6 +1,6 @@
 namespace Matrox
 {
-    using Matrox.Utilities.Device;
+    using Utilities.Device;
     using System;
     using System.Collections.Generic;
     using System.Globalization;

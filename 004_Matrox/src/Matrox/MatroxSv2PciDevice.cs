@@ -570,7 +570,7 @@ namespace Matrox
             bool success = false;
 
             // Entries look like "UniqueIdentifier:avslIndex"; the first match is used.
-            string[] deviceList = Sv2Updater.NativeMethods.avslDeviceList;
+            List<string> deviceList = Sv2Updater.NativeMethods.avslDeviceList;
             foreach (string device in deviceList)
             {
                 string[] splitList = device.Split(':');

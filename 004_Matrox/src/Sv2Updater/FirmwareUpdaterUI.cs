@@ -14,7 +14,7 @@ using Microsoft.Deployment.Compression.Cab;
 using Ionic.Zip;
 using System.Threading;
 using System.Text;
-using DeviceLocater;
+using static Sv2Updater.DeviceLocater;
 
 namespace Sv2Updater
 {
@@ -676,7 +676,7 @@ namespace Sv2Updater
                                 }
                             }
                                        
-                            // Success preselects the device for update, SuccessUpdateNotRequired
+                            // Success preselects the device for update, UpdateNotRequired
                             // reboots it and shows it as updated, and any other state marks it
                             // unsupported.
                             UpdateReturnState initialUpdateReturnState = thisDevice.CanUpdate(fileContents, updateParameters, nameValueCollection);
@@ -689,7 +689,7 @@ namespace Sv2Updater
                                 progressTracker.SelectItem(device.SerialNumber, true);
                                 progressTracker.UpdateItem(device.SerialNumber, -300, Resources.GetString("UpdateRequiredStatus"));
                             }
-                            else if (initialUpdateReturnState == UpdateReturnState.SuccessUpdateNotRequired)
+                            else if (initialUpdateReturnState == UpdateReturnState.UpdateNotRequired)
                             {
                                 if (thisDevice.Connected)
                                 {
@@ -757,7 +757,7 @@ namespace Sv2Updater
             try
             {
                 NativeMethods.AVSL_Error err = NativeMethods.avslGetBoardCount(out uiDeviceCount);
-                if ((err == NativeMethods.AVSL_Error.ErrNone) && (uiDeviceCount > 0))
+                if ((err == NativeMethods.AVSL_Error.ERR_NONE) && (uiDeviceCount > 0))
                 {
                     byte[] SerialStr = new byte[32];
                     byte[] SdiStr = new byte[32];

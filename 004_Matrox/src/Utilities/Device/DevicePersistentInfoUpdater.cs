@@ -173,7 +173,7 @@ namespace Utilities.Device
 						{
 							bool info1FromStandardPartition = false;
 
-							string filePathToFileSystem = firmware.MountPartition(StandardFileSystemDevice);
+							string filePathToFileSystem = firmware.MountPartition(StandardFileSystemDevice, false);
 							if (!string.IsNullOrWhiteSpace(filePathToFileSystem))
 							{
 								firmware.RunCommand("ls " + filePathToFileSystem + @"/etc/device/info1.gg" + " >& /dev/null 2> /dev/null ; echo $?", out response);
@@ -192,7 +192,7 @@ namespace Utilities.Device
 							}
 
 							bool info1FromMaintenancePartition = false;
-							string maintenanceFilePath = firmware.MountPartition(MaintenanceFileSystemDevice);
+							string maintenanceFilePath = firmware.MountPartition(MaintenanceFileSystemDevice, false);
 							if (!string.IsNullOrWhiteSpace(maintenanceFilePath))
 							{
 								firmware.RunCommand("ls " + maintenanceFilePath + @"/etc/device/info1.gg" + " >& /dev/null 2> /dev/null ; echo $?", out response);
@@ -244,7 +244,7 @@ namespace Utilities.Device
 									commands.Add("mkdir -p " + filePathToFileSystem + InfoFolder);
 									commands.Add("rm -f " + info1Path);
 									commands.Add(@"echo 'ProductName=" + EscapeSingleQuoted(firmware.ProductInformation.ProductIdentifier) + @"' > " + info1Path);
-									commands.Add(@"echo 'HardwareVersion=" + EscapeSingleQuoted(firmware.ProductInformation.HardwareRevision) + @"' >> " + info1Path);
+									commands.Add(@"echo 'HardwareVersion=" + EscapeSingleQuoted(Convert.ToString(firmware.ProductInformation.HardwareRevision)) + @"' >> " + info1Path);
 									commands.Add(@"echo 'SerialNumber=" + EscapeSingleQuoted(firmware.ProductInformation.SerialNumber) + @"' >> " + info1Path);
 									commands.Add(@"echo 'PcbNumber=" + EscapeSingleQuoted(firmware.ProductInformation.PcbNumber) + @"' >> " + info1Path);
 									commands.Add(@"echo 'SubsysID=" + EscapeSingleQuoted(Convert.ToString(firmware.ProductInformation.SubsysID)) + @"' >> " + info1Path);
