@@ -621,6 +621,7 @@ namespace Sv2Updater
                                 fileContentsCopy.UnbrandedProductIdentifier = fileContentsTemp.UnbrandedProductIdentifier;
                                 fileContentsCopy.DevicePath = fileContentsTemp.DevicePath;
                                 fileContentsCopy.MaximumHardwareVersion = fileContentsTemp.MaximumHardwareVersion;
+                                fileContentsCopy.MinimumHardwareVersion = fileContentsTemp.MinimumHardwareVersion;
                                 fileContentsCopy.ProductIdentifierList = fileContentsTemp.ProductIdentifierList;
                                 fileContentsCopy.Version = fileContentsTemp.Version;
                                 fileContentsCopy.FirmwareComponentList = new List<MatroxSv2FirmwareComponents.FirmwareComponent>();
@@ -769,7 +770,7 @@ namespace Sv2Updater
 
                     for (int uiIdx = 0; uiIdx < uiDeviceCount; uiIdx++)
                     {
-                        err = NativeMethods.avslGetBoardInfo(0, SerialStr, SdiStr, BoardStr, DeviceStr, MacStr, out AvslBoardId, out AvslNumBoard);
+                        err = NativeMethods.avslGetBoardInfo((uint)uiIdx, SerialStr, SdiStr, BoardStr, DeviceStr, MacStr, out AvslBoardId, out AvslNumBoard);
                         string rackSerialNumber = GetStringFromByteArray(SdiStr);
                         NativeMethods.avslDeviceList.Add(rackSerialNumber + ":" + uiIdx);
                     }
@@ -965,6 +966,7 @@ namespace Sv2Updater
             // DeviceLocated call walks it.
             FileContentsList = componentReader.ReadContentsFile(sourceFolder);
             backgroundWorkerAddDevices.RunWorkerAsync();
+            backgroundWorkerCheckSelection.RunWorkerAsync();
         }
     
         /// <summary>
