@@ -36,10 +36,10 @@ namespace Tests
             Environment.SetEnvironmentVariable("PCI_CARDS", Folder + "cards.txt");
         }
 
-        private static string Package(string product)
+        public static string Package(string product, string firmware = "<File>firmware.bin</File>")
         {
             return "<Package>" + product + "<Firmware><PrimaryComponent /><Name>SV2</Name><FriendlyName>Firmware</FriendlyName>" +
-                "<Group>SV2</Group><Version>2.0.0</Version><File>firmware.bin</File></Firmware></Package>";
+                "<Group>SV2</Group><Version>2.0.0</Version>" + firmware + "</Firmware></Package>";
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Tests
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromMinutes(1), "timed out " + string.Join(",", Application.OpenForms.Cast<Form>().SelectMany(f => Rows(f)).Select(r => r.Identifier + "=" + r.StatusText)));
+                Assert.True(watch.Elapsed < TimeSpan.FromMinutes(1), "timed out");
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
@@ -114,6 +114,14 @@ namespace Tests
             process.OutputDataReceived += (sender, e) => { };
             process.BeginOutputReadLine();
             return process;
+        }
+
+        /// <summary>
+        /// Whether the card on that bus was sent the firmware file, which happens only in an update.
+        /// </summary>
+        public bool Updated(int bus)
+        {
+            return File.Exists(Folder + "cards.txt." + bus + ".store/firmware.bin");
         }
 
         public int Run(string arguments)
