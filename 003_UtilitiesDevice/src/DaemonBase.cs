@@ -17,8 +17,8 @@ namespace Utilities.Device
             VerifyDaemonStateTimer = new System.Timers.Timer();
             // The interval is in milliseconds; zero or a negative value makes the Timer throw.
             VerifyDaemonStateTimer.Interval = interval;
-            // The timer is enabled here, but no handler is attached in this class, so ticks do
-            // nothing until a subclass subscribes ElapsedTimerCallback.
+            // Each tick calls ElapsedTimerCallback, which subclasses override.
+            VerifyDaemonStateTimer.Elapsed += ElapsedTimerCallback;
             VerifyDaemonStateTimer.Enabled = true;
             VerifyDaemonStateTimer.AutoReset = true;
         }

@@ -117,9 +117,7 @@ namespace Utilities.Device
         /// </returns>
         public T[] GetDataSince(long timestamp)
         {
-            // The int.MaxValue upper bound excludes elements stamped at or after int.MaxValue,
-            // even though timestamps are long.
-            return this.GetDataFromInterval(timestamp, int.MaxValue);
+            return this.GetDataFromInterval(timestamp, long.MaxValue);
         }
 
         /// <summary>

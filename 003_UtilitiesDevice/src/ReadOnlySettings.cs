@@ -118,8 +118,10 @@ namespace Utilities.Device
                     {
                         case XmlNodeType.Element:
                             // Each start element pushes its name, so path always holds the chain
-                            // of open elements.
-                            path.Add(reader.Name);
+                            // of open elements; a self-closing element has no EndElement and
+                            // is not pushed.
+                            if (!reader.IsEmptyElement)
+                                path.Add(reader.Name);
                             break;
                         case XmlNodeType.Text:
                             // Text is stored under the path of its enclosing elements; text
@@ -127,8 +129,6 @@ namespace Utilities.Device
                             AddSetting(path, reader.Value);
                             break;
                         case XmlNodeType.EndElement:
-                            // Self-closing elements produce no EndElement, so their names stay on
-                            // the path and later keys will include them.
                             if (path.Count > 0)
                                 path.RemoveAt(path.Count - 1);
                             break;
