@@ -412,14 +412,14 @@ namespace Matrox
 
             if (isPassThroughEnabled)
             {
-                commandsToUse.Add("hexdump -n 256 " + PassThroughBackupEdidFile);
+                commandsToUse.Add("hexdump -v -n 256 " + PassThroughBackupEdidFile);
                 commandsToUse.Add("echo $?");
             }
             else
             {
                 AccessEdidEeprom(true);
 
-                commandsToUse.Add("hexdump -n 256 /sys/devices/platform/omap/omap_i2c.1/i2c-1/1-0051/eeprom");
+                commandsToUse.Add("hexdump -v -n 256 /sys/devices/platform/omap/omap_i2c.1/i2c-1/1-0051/eeprom");
                 commandsToUse.Add("echo $?");
             }
             this.RunCommands(commandsToUse, out verificationOutput);

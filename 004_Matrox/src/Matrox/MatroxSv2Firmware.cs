@@ -1800,7 +1800,7 @@ namespace Matrox
 
         public virtual void SetNextBoot(bool maintenance, bool restartUpdater, MatroxSv2FirmwareComponents.UpdatePackageContents fileContents)
         {
-            string mountPath = MountPartition(fileContents.DevicePath + (fileContents.DevicePath.StartsWith("/deviceLocker/sd") ? "2" : "p2"), true, 3);
+            string mountPath = MountPartition(fileContents.DevicePath + (fileContents.DevicePath.StartsWith("/dev/sd") ? "2" : "p2"), true, 3);
 
             if (!string.IsNullOrWhiteSpace(mountPath))
             {

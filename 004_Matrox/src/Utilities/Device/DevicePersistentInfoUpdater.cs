@@ -31,9 +31,8 @@ namespace Utilities.Device
 		{
 			foreach (var info in infoList)
 			{
-				// Adds names as given without upper-casing; lookups upper-case the key, so
-				// mixed-case names here are not found. A duplicate name throws.
-				CombinedPersistentInfo.Add(info.Name, info.Value);
+				// Names are upper-cased as every lookup does. A duplicate name throws.
+				CombinedPersistentInfo.Add(info.Name.ToUpperInvariant(), info.Value);
 			}
 		}
 
@@ -96,8 +95,7 @@ namespace Utilities.Device
 				{
 					text.RemoveAt(text.Count - 1);
 					bool found = false;
-					// The last line is never examined, so an entry on the final line is kept.
-					for (int i = 0; i < text.Count - 1; i++)
+					for (int i = 0; i < text.Count; i++)
 					{
 						string[] s = text[i].Split('=');
 						if (s[0].ToUpper() == componentName.ToUpper())
