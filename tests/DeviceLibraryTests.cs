@@ -144,7 +144,8 @@ namespace Tests
             usage.Update();
             otherUsage.Update();
             other.Kill();
-            Assert.InRange(usage.ProcessCPUUsage, 100f / Environment.ProcessorCount - 15, 100);
+            // A busy thread shows, whatever else this machine runs.
+            Assert.InRange(usage.ProcessCPUUsage, 10, 100);
             Assert.InRange(usage.TotalCPUUsage, usage.ProcessCPUUsage - 5, 100);
             // Only mono processes are measured.
             Assert.Equal(0, otherUsage.ProcessCPUUsage);

@@ -8,7 +8,8 @@ namespace Tests
 {
     /// <summary>
     /// A device's shell for the firmware logic: each batch of commands runs in a local bash whose
-    /// absolute paths lie under a temporary root, with "mount" reporting the device's partitions.
+    /// absolute paths lie under a temporary root, with "mount" and "umount" keeping the device's
+    /// mount table there.
     /// </summary>
     internal class DeviceShell
     {
@@ -17,10 +18,13 @@ namespace Tests
 
         public DeviceShell(params string[] folders)
         {
-            foreach (string folder in folders)
+            foreach (string folder in folders.Concat(new[] { "/bin", "/rw" }))
             {
                 Directory.CreateDirectory(Root + folder);
             }
+            this["/.mounts"] = "/dev/mmcblk0p2 on /rw type ext4 (rw,relatime)\n";
+            this["/bin/umount"] = "#!/bin/bash\ngrep -v \" on ${1#" + Root + "} \" " + Root + "/.mounts > " + Root + "/.mounts.new ; mv " + Root + "/.mounts.new " + Root + "/.mounts\n";
+            Process.Start("chmod", "+x " + Root + "/bin/umount").WaitForExit();
         }
 
         public string this[string path]
@@ -32,8 +36,9 @@ namespace Tests
         public int Run(IEnumerable<string> commands, out List<string> response)
         {
             Commands.AddRange(commands);
-            string script = "mount() { echo '/dev/mmcblk0p2 on /rw type ext4 (rw)'; }\n" +
-                string.Join("\n", commands.Select(command => Regex.Replace(command, @"(^|[\s=<>])/(?=[a-zA-Z])(?!dev/null)", "$1" + Root + "/")));
+            // "mount" lists the device's mount table, or adds a mount to it.
+            string script = "mount() { if [ $# = 0 ]; then cat " + Root + "/.mounts; elif [ \"$1\" != -o ]; then mkdir -p \"$2\"; echo \"${1#" + Root + "} on ${2#" + Root + "} type ext4 (rw,relatime)\" >> " + Root + "/.mounts; fi; }\n" +
+                string.Join("\n", commands.Select(command => Regex.Replace(command, @"(^|[\s=<>])/(?!dev/null)(?=[a-zA-Z]|\s|;|$)", "$1" + Root + "/")));
             var process = Process.Start(new ProcessStartInfo("bash", "-s") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root });
             process.StandardInput.Write(script);
             process.StandardInput.Close();

@@ -118,5 +118,57 @@ namespace Tests
 
             Assert.Equal(expected.EdidData, firmware.GetEdid());
         }
+
+        private static MatroxSv2FirmwareComponents.UpdatePackageContents Package(string folder)
+        {
+            if (File.Exists(folder + "app.xml"))
+            {
+                return new MatroxSv2FirmwareComponents().ReadContentsFile(folder).Single();
+            }
+            File.WriteAllText(folder + "app.xml", "<Package><ProductIdentifier>P100</ProductIdentifier><MaximumHardwareVersion>3</MaximumHardwareVersion><DevicePath>/dev/mmcblk0</DevicePath>" +
+                "<FileSystem><PrimaryComponent /><Name>APP</Name><Group>SV2</Group><Version>2.0</Version><File>app.tar.gz</File>" +
+                "<VersionCommand>cat /etc/app-version</VersionCommand></FileSystem></Package>");
+            // The application's archive holds the version file of version 2.0.
+            Directory.CreateDirectory(folder + "files/etc");
+            File.WriteAllText(folder + "files/etc/app-version", "2.0\n");
+            System.Diagnostics.Process.Start("tar", "-czf " + folder + "app.tar.gz -C " + folder + "files etc").WaitForExit();
+            return new MatroxSv2FirmwareComponents().ReadContentsFile(folder).Single();
+        }
+
+        /// <summary>
+        /// The firmware of a device booted from its third partition, with the application at 1.0.
+        /// </summary>
+        private static MatroxSv2Firmware Firmware(DeviceShell shell, string hardwareVersion, List<string> messages)
+        {
+            shell["/etc/device/info1.gg"] = "SerialNumber=AB10001\nHardwareVersion=" + hardwareVersion + "\n";
+            shell["/proc/cmdline"] = "console=ttyO0 root=/dev/mmcblk0p3 rw\n";
+            // The package files were sent to the device's update folder beforehand.
+            var firmware = new MatroxSv2Firmware(shell.Run, (percent, message) => messages.Add(percent + " " + message), "/tmp/firmwareupdate/", Sv2Updater.UpdaterResources.GetResources());
+            firmware.ProductInformation = new MatroxSv2Device.ProductInformation { SerialNumber = "AB10001", OriginalProductInformation = new MatroxSv2FirmwareComponents.CustomizableInformation(), OemProductInformation = new MatroxSv2FirmwareComponents.CustomizableInformation() };
+            return firmware;
+        }
+
+        [Fact]
+        public void FirmwareUpdatesWhatTheDeviceReportsOutdated()
+        {
+            var shell = new DeviceShell("/etc/device", "/rw/firmware", "/proc", "/tmp/firmwareupdate", "/dev");
+            shell["/dev/mmcblk0"] = "";
+            shell["/etc/app-version"] = "1.0\n";
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+            var messages = new List<string>();
+            MatroxSv2Firmware firmware = Firmware(shell, "2", messages);
+            MatroxSv2FirmwareComponents.UpdatePackageContents package = Package(folder);
+            File.Copy(folder + "app.tar.gz", shell.Root + "/tmp/firmwareupdate/app.tar.gz");
+
+            Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(package, UpdateParameters.Default));
+            Assert.Contains("100 APP version 1.0 requires an update.", messages);
+            Assert.Equal(UpdateReturnState.Success, firmware.PerformUpdate(package, UpdateParameters.Default, false));
+            Assert.Contains(messages, message => message.StartsWith("90 APP updated to version 2.0 in "));
+            Assert.Equal("2.0\n", shell["/etc/app-version"]);
+            Assert.Equal("APP=2.0\n", shell["/rw/firmware/info3.gg"]);
+
+            Assert.Equal(UpdateReturnState.UpdateNotRequired, Firmware(shell, "2", messages).CanUpdate(Package(folder), UpdateParameters.Default));
+            Assert.Equal(UpdateReturnState.DeviceCannotBeUpdated, Firmware(shell, "4", messages).CanUpdate(Package(folder), UpdateParameters.Default));
+        }
     }
 }
