@@ -35,8 +35,7 @@ namespace Sv2Updater
 
         public enum AVSL_Error
         {
-            ERR_NONE = 0,
-            ERR_FAIL = 1
+            ERR_NONE = 0
         }
 
         public enum MouseEvent : uint
