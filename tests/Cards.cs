@@ -65,6 +65,22 @@ namespace Tests
             return window;
         }
 
+        /// <summary>
+        /// Stops the window's selection worker, which would go on polling the closed window, and
+        /// disposes the window; closing it would end the process.
+        /// </summary>
+        public static void Dispose(FirmwareUpdaterUI window)
+        {
+            typeof(FirmwareUpdaterUI).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, false);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 500)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            window.Dispose();
+        }
+
         public static DeviceProgressIndicatorControl[] Rows(Form window)
         {
             return Find<FlowLayoutPanel>(window, "flowLayoutPanelDeviceList").Controls.Cast<DeviceProgressIndicatorControl>().ToArray();

@@ -19,7 +19,7 @@ namespace Tests
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10002"));
             Assert.Equal(new[] { "Unsupported", null, "False" }, Describe(window, "AB10003"));
             Assert.Equal(new[] { "Detection failed", null, "False" }, Describe(window, "DEVICE 4"));
-            window.Dispose();
+            Cards.Dispose(window);
         }
 
         [Fact]
@@ -35,7 +35,7 @@ namespace Tests
             // Out of the package's hardware range: the package matches but cannot be applied.
             Assert.Equal(new[] { "Unsupported", "Unknown", "False" }, Describe(window, "AB10004"));
             Assert.Equal(new[] { "Unsupported", "Unknown", "False" }, Describe(window, "AB10005"));
-            window.Dispose();
+            Cards.Dispose(window);
         }
 
         [Fact]
@@ -56,7 +56,7 @@ namespace Tests
             Cards.Click(Cards.Row(window, "AB10001"));
             Cards.WaitFor(() => status.Text == "1 device selected" && next.Enabled);
             Assert.False(Cards.Row(window, "AB10003").IsSelected);
-            window.Dispose();
+            Cards.Dispose(window);
         }
 
         [Fact]
@@ -76,12 +76,12 @@ namespace Tests
             string log = File.ReadAllText("/tmp/AB10001.log");
             Assert.Contains("Firmware version 1.0.0 requires an update.", log);
             Assert.Contains("Updated", log);
-            window.Dispose();
+            Cards.Dispose(window);
 
             // The card now reports the package's versions.
             window = cards.OpenWindow(2);
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10001"));
-            window.Dispose();
+            Cards.Dispose(window);
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace Tests
             Assert.NotNull(warning);
             Cards.WaitFor(() => next.Text == "Close");
             Assert.Equal("Updated", Cards.Row(window, "AB10001").StatusText);
-            window.Dispose();
+            Cards.Dispose(window);
         }
 
         private static string[] Describe(Form window, string serial)

@@ -18,7 +18,7 @@ namespace Tests
             Assert.Equal("< Back", Cards.Find<Button>(window, "buttonBack").Text);
             Assert.Equal("Serial number", Cards.Find<Label>(window, "labelSerialNumberColumn").Text);
             Assert.Equal("Status", Cards.Find<Label>(window, "labelStatusColumn").Text);
-            window.Dispose();
+            Cards.Dispose(window);
         }
     }
 }
