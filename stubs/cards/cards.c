@@ -17,6 +17,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
 enum { STATUS_OK = 0, STATUS_FAIL = 1 };
@@ -249,12 +250,24 @@ int UpdateClient_SetSystemDate(unsigned int index, const char *date, unsigned in
 int UpdateClient_SendUpdateFile(unsigned int index, const char *file)
 {
     struct card card;
-    char store[LINE], command[4 * LINE];
-    if (!get_card(index, &card) || access(file, R_OK) != 0)
+    char store[LINE], copy[2 * LINE], buffer[65536];
+    const char *name = strrchr(file, '/');
+    FILE *in, *out;
+    size_t size;
+    if (!get_card(index, &card) || !(in = fopen(file, "rb")))
         return STATUS_FAIL;
     state_path(store, card.bus, "store");
-    snprintf(command, sizeof command, "mkdir -p '%s' && cp '%s' '%s/'", store, file, store);
-    return system(command) == 0 ? STATUS_OK : STATUS_FAIL;
+    mkdir(store, 0755);
+    snprintf(copy, sizeof copy, "%s/%s", store, name ? name + 1 : file);
+    if (!(out = fopen(copy, "wb"))) {
+        fclose(in);
+        return STATUS_FAIL;
+    }
+    while ((size = fread(buffer, 1, sizeof buffer, in)) > 0)
+        fwrite(buffer, 1, size, out);
+    fclose(in);
+    fclose(out);
+    return STATUS_OK;
 }
 
 int UpdateClient_DoUpdate(unsigned int index, unsigned int parameters)
