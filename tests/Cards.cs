@@ -73,11 +73,7 @@ namespace Tests
         {
             typeof(FirmwareUpdaterUI).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, false);
             Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 500)
-            {
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
+            WaitFor(() => watch.ElapsedMilliseconds >= 500);
             window.Dispose();
         }
 

@@ -94,16 +94,22 @@ static int read_cards(struct card *cards)
     return count;
 }
 
-static int get_card(unsigned int index, struct card *card)
+/* Reads the cards under one lock, copies card "index" when there is one; returns the count. */
+static int get_cards(unsigned int index, struct card *card)
 {
     static struct card cards[MAX_CARDS];
     static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
     pthread_mutex_lock(&lock);
-    int found = index < (unsigned int)read_cards(cards);
-    if (found)
+    int count = read_cards(cards);
+    if (card && index < (unsigned int)count)
         *card = cards[index];
     pthread_mutex_unlock(&lock);
-    return found;
+    return count;
+}
+
+static int get_card(unsigned int index, struct card *card)
+{
+    return index < (unsigned int)get_cards(index, card);
 }
 
 static const char *tag_value(const struct card *card, const char *name)
@@ -192,8 +198,7 @@ static void *run_update(void *argument)
 
 unsigned int GetDeviceCount(void)
 {
-    static struct card cards[MAX_CARDS];
-    return (unsigned int)read_cards(cards);
+    return (unsigned int)get_cards(0, NULL);
 }
 
 int Connect(unsigned int index, update_callback callback, void *context)
