@@ -148,7 +148,7 @@ namespace Tests
         /// <summary>
         /// Clicks the new button of that text, once the window takes clicks, until the updater ends.
         /// </summary>
-        private static void ClickUntilExit(Process updater, string button, string[] earlier)
+        internal static void ClickUntilExit(Process updater, string button, string[] earlier)
         {
             for (int i = 0; i < 60 && !updater.WaitForExit(1000); i++)
             {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -68,8 +69,9 @@ namespace Tests
             var next = Cards.Find<Button>(window, "buttonUpdate");
 
             next.PerformClick();
-            Cards.WaitFor(() => next.Text == "Close");
+            Cards.WaitFor(() => next.Text == "Close" && Cards.Find<Label>(window, "labelStatus").Text == "0 devices selected");
 
+            Assert.True(next.Enabled);
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10001"));
             Assert.Equal(new[] { "Update failed", "1.0.0", "False" }, Describe(window, "AB10002"));
             Assert.True(Cards.Row(window, "AB10002").UpdateError);
@@ -82,6 +84,11 @@ namespace Tests
             window = cards.OpenWindow(2);
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10001"));
             Cards.Dispose(window);
+
+            // Run as a program, Next and then Close end it with the failed card's exit code.
+            Process updater = cards.Start("");
+            UpdaterRunTests.ClickUntilExit(updater, "^(Next|Close)", new string[0]);
+            Assert.Equal(1, updater.ExitCode);
         }
 
         [Fact]

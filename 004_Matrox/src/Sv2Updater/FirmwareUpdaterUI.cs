@@ -1228,7 +1228,7 @@ namespace Sv2Updater
             }
             else if (this.TopLevel)
             {
-                buttonUpdate.Invoke((MethodInvoker)delegate { SetControlText(this.buttonUpdate, this.Resources.GetString("Close")); });
+                buttonUpdate.Invoke((MethodInvoker)delegate { SetControlText(this.buttonUpdate, this.Resources.GetString("Close")); SetControlEnabled(buttonUpdate, true); });
             }
         }
 
@@ -1273,7 +1273,7 @@ namespace Sv2Updater
                         // The template placeholders are replaced: 3 devices give "3" and "s", 1
                         // device gives "1" and an empty suffix.
                         this.labelStatus.Invoke((MethodInvoker)delegate { SetLabelText(this.labelStatus, statusText.Replace("%number%", newSelectedCount.ToString()).Replace("%plural%", newSelectedCount == 1 ? "" : "s")); });
-                        buttonUpdate.Invoke((MethodInvoker)delegate { SetControlEnabled(buttonUpdate, newSelectedCount > 0 ? true : false); });
+                        buttonUpdate.Invoke((MethodInvoker)delegate { SetControlEnabled(buttonUpdate, newSelectedCount > 0 || buttonUpdate.Text == Resources.GetString("Close")); });
                     }
                     statusLabelUpdated = false;
                 }
