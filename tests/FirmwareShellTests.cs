@@ -28,7 +28,8 @@ namespace Tests
         [Fact]
         public void EdidIsLoadedIdentifiedAndTakesASerialNumber()
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+            // Opened by the path as given, under a folder with a capital letter and an upper-case extension.
+            string file = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Edid-" + Guid.NewGuid())).FullName + "/e.BIN";
             File.WriteAllBytes(file, EdidBytes());
             var edid = new Edid(file, 2, true, true);
             Assert.Equal("MTX1234", edid.ID);
@@ -105,7 +106,8 @@ namespace Tests
             var shell = new DeviceShell("/sys/devices/platform/omap/omap_i2c.1/i2c-1/1-0050", "/sys/devices/platform/omap/omap_i2c.1/i2c-1/1-0051", "/sys/class/gpio/gpio16", "/tmp");
             // The board's EEPROM: byte 8176 without bit 3, so pass-through is off.
             File.WriteAllBytes(shell.Root + "/sys/devices/platform/omap/omap_i2c.1/i2c-1/1-0050/eeprom", new byte[8192]);
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+            // Opened by the path as given, under a folder with a capital letter and an upper-case extension.
+            string file = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Edid-" + Guid.NewGuid())).FullName + "/e.BIN";
             File.WriteAllBytes(file, EdidBytes());
             var firmware = new MatroxMaevexLegacyFirmware(shell.Run, (percent, message) => { }, "/tmp/", null);
             firmware.ProductInformation = new MatroxSv2Device.ProductInformation { SerialNumber = "AB12345" };

@@ -23,15 +23,13 @@ namespace Matrox
         /// <param name="requireDigitalEdid">Require DVI Edid</param>
         public Edid(string edidFilePath, int maximumBlockCount = 0, bool padEmptyBlocks = false, bool requireDigitalEdid = false)
         {
-            // The path is lowercased so the extension tests below ignore case; a file with neither
-            // extension passes without loading, leaving edidData null.
-            edidFilePath = edidFilePath.ToLower();
-
+            // The extension tests below ignore case; a file with neither extension passes without
+            // loading, leaving edidData null.
             if (File.Exists(edidFilePath) == true)
             {
                 this.edidData = null;
 
-                if (edidFilePath.EndsWith(".bin") == true)
+                if (edidFilePath.EndsWith(".bin", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     byte[] edidBytes;
                     using (FileStream fs = File.OpenRead(edidFilePath))
@@ -47,7 +45,7 @@ namespace Matrox
                         throw new FileLoadException("File does not contain a valid EDID structure: " + edidFilePath);
                     }
                 }
-                else if (edidFilePath.EndsWith(".dat") == true)
+                else if (edidFilePath.EndsWith(".dat", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     if (this.GetEdidDataFromDatFile(edidFilePath, maximumBlockCount, padEmptyBlocks, requireDigitalEdid) == false)
                     {
