@@ -72,7 +72,7 @@ namespace Tests
         {
             UseConnman();
             DeviceNetworkInterface wired = DeviceNetworkSettings.GetNetworkInterfaces().Single();
-            Assert.Equal(new[] { "eth0", "dhcp", "10.0.2.15", "10.0.2.3" }, new[] { wired.Ethernet.Interface, wired.IPV4.Method, wired.IPV4.Address, wired.Nameserversettings.Nameservers });
+            Assert.Equal(new[] { "eth0", "dhcp", "10.0.2.15", "10.0.2.3", "lan" }, new[] { wired.Ethernet.Interface, wired.IPV4.Method, wired.IPV4.Address, wired.Nameserversettings.Nameservers, wired.Domainsettings.Domains });
             Assert.True(NetInterfaceMonitor.IsAtLeastOneAddressAssigned());
 
             Assert.True(DeviceNetworkSettings.SetStaticIP("eth0", "192.0.2.10", "255.255.255.0", "192.0.2.1"));
@@ -130,11 +130,12 @@ namespace Tests
         }
 
         [Fact]
-        public void CpuUsageFollowsABusyMonoProcess()
+        public void CpuUsageFollowsBusyProcesses()
         {
             var usage = new CPUUsage(Process.GetCurrentProcess().Id);
-            Process other = Process.Start("sh", "-c 'while :; do :; done'");
+            Process other = Process.Start("sh", "-c \"while :; do :; done\"");
             var otherUsage = new CPUUsage(other.Id);
+            Thread.Sleep(100);
             usage.Update();
             otherUsage.Update();
             var end = DateTime.Now.AddSeconds(1);
@@ -147,8 +148,7 @@ namespace Tests
             // A busy thread shows, whatever else this machine runs.
             Assert.InRange(usage.ProcessCPUUsage, 10, 100);
             Assert.InRange(usage.TotalCPUUsage, usage.ProcessCPUUsage - 5, 100);
-            // Only mono processes are measured.
-            Assert.Equal(0, otherUsage.ProcessCPUUsage);
+            Assert.InRange(otherUsage.ProcessCPUUsage, 10, 100);
         }
 
         [Fact]
@@ -245,6 +245,7 @@ namespace Tests
         {
             public string Name { get; set; }
             public int Rate { get; set; }
+            public string Lens { get { if (Rate < 0) throw new IOException(); return null; } set { } }
 
             public static CameraSettings Load(string file)
             {
@@ -269,6 +270,9 @@ namespace Tests
             CameraSettings loaded = CameraSettings.Load(file);
             Assert.Equal("front", loaded.Name);
             Assert.Equal(30, loaded.Rate);
+            // A save that fails partway says so and keeps the saved file.
+            Assert.Throws<InvalidOperationException>(() => new CameraSettings().Change(-1, file));
+            Assert.Equal(30, CameraSettings.Load(file).Rate);
 
             loaded.AutoSave = false;
             loaded.Change(60, file);
@@ -278,9 +282,10 @@ namespace Tests
         [Fact]
         public void ReadOnlySettingsAreKeyedByTheirElementPath()
         {
-            string output = OnDevicePaths("echo '<S><A>x</A><B /><C>c</C><N>7</N></S>' > /rw/config/settings.xml\n" +
-                CSharp("Utilities.Device.ReadOnlySettings.Get(\"S/C\") + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/A\") + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/N\", 0) + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/B\", \"none\")"));
-            Assert.Equal("c x 7 none\n", output);
+            // Repeated siblings keep the last text; numbers are read alike in every culture.
+            string output = OnDevicePaths("echo '<S><A>x</A><B /><E>1</E><E>2</E><C>c</C><N>7</N><D>2.5</D></S>' > /rw/config/settings.xml\nLANG=de_DE.UTF-8 " +
+                CSharp("Utilities.Device.ReadOnlySettings.Get(\"S/C\") + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/A\") + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/N\", 0) + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/B\", \"none\") + \" \" + Utilities.Device.ReadOnlySettings.Get(\"S/E\") + \" \" + (Utilities.Device.ReadOnlySettings.Get(\"S/D\", 0.0) == 2.5)"));
+            Assert.Equal("c x 7 none 2 True\n", output);
         }
 
         [Fact]

@@ -284,7 +284,7 @@ namespace Utilities.Device
                     // 22 - starttime	%llu - The time the process started after system boot. In kernels before Linux 2.6, this value was expressed in jiffies.Since Linux 2.6, the value is expressed in clock ticks (divide by sysconf(_SC_CLK_TCK)).
                     // 23 - vsize		%lu - Virtual memory size in bytes.
                     // 24 - rss			%ld - Resident Set Size: number of pages the process has in real memory, minus 3 for administrative purposes.This is just the pages which count toward text, data, or stack space.This does not include pages which have not been demand - loaded in, or which are swapped out.
-                    if (processInfo.Length >= 14 && processInfo[1] == "(mono)")
+                    if (processInfo.Length >= 15 && processInfo[1].EndsWith(")"))
                     {
                         ulong userModeTicker;
                         ulong systemModeTicker;

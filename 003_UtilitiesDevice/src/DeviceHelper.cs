@@ -72,8 +72,8 @@ namespace Utilities.Device
                             {
                                 process.OutputDataReceived += (sender, e) =>
                                 {
-                                    // Wait for end of stream
-                                    if (string.IsNullOrEmpty(e.Data))
+                                    // Wait for end of stream; an empty line is output too
+                                    if (e.Data == null)
                                     {
                                         outputWaitHandle.Set();
                                     }
@@ -86,8 +86,8 @@ namespace Utilities.Device
                                 {
                                     process.ErrorDataReceived += (sender, e) =>
                                     {
-                                        // Wait for end of stream
-                                        if (string.IsNullOrEmpty(e.Data))
+                                        // Wait for end of stream; an empty line is output too
+                                        if (e.Data == null)
                                         {
                                             errorWaitHandle.Set();
                                         }

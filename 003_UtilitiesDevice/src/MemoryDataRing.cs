@@ -87,10 +87,11 @@ namespace Utilities.Device
             elem.Data = data;
 
             // The latest element is tracked by timestamp, not by when it was written, so a late
-            // insert with an older timestamp does not become the last data. Once the slot holding
-            // the latest timestamp is overwritten, latestTimestampIndex points at the newer data
-            // in that slot while latestTimestamp keeps the old value.
-            if (latestTimestamp < elem.TimeStamp)
+            // insert with an older timestamp does not become the last data; of equal timestamps the
+            // last written is the latest. Once the slot holding the latest timestamp is
+            // overwritten, latestTimestampIndex points at the newer data in that slot while
+            // latestTimestamp keeps the old value.
+            if (latestTimestamp <= elem.TimeStamp)
             {
                 latestTimestamp = elem.TimeStamp;
                 latestTimestampIndex = nextWriteIndex;

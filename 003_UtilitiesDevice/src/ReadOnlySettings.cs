@@ -65,9 +65,7 @@ namespace Utilities.Device
         public static int Get(string name, int defaultValue)
         {
             int val;
-            // Parsing uses the current culture while the default is written with the invariant
-            // culture.
-            if (!int.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), out val))
+            if (!int.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Integer, CultureInfo.InvariantCulture, out val))
                 val = defaultValue;
             return val;
         }
@@ -78,7 +76,7 @@ namespace Utilities.Device
         public static long Get(string name, long defaultValue)
         {
             long val;
-            if (!long.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), out val))
+            if (!long.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Integer, CultureInfo.InvariantCulture, out val))
                 val = defaultValue;
             return val;
         }
@@ -89,14 +87,15 @@ namespace Utilities.Device
         public static double Get(string name, double defaultValue)
         {
             double val;
-            if (!double.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), out val))
+            if (!double.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                 val = defaultValue;
             return val;
         }
 
         /// <summary>
-        /// Loads the settings xml file
+        /// Loads the settings xml file; a second thread waits until the first has read it.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         static void Load()
         {
             if (alreadyLoaded) return;
@@ -155,9 +154,8 @@ namespace Utilities.Device
                 }
                 name.Append(element);
             }
-            // Add throws on a repeated path, so two sibling elements with the same name and text
-            // break loading.
-            settings.Add(name.ToString(), value);
+            // A repeated path, such as two sibling elements with the same name, keeps the last text.
+            settings[name.ToString()] = value;
         }
     }
 }

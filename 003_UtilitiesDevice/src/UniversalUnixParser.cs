@@ -55,7 +55,7 @@ namespace Utilities.Device
                                       "within the document to be parsed.");
                         }
                     }
-                    else if (inputContent[signLocation + 2].Contains(".") || inputContent[signLocation + 2].Contains(".com"))
+                    else if (!inputContent[signLocation + 2].Equals(string.Empty))
                     {
                         List<int> nestedContentLines = FindLinesBetweenBrackets(signLocation, bracketLocations);
                         if (nestedContentLines[1] != 0)
@@ -69,7 +69,7 @@ namespace Utilities.Device
                                       "within the document to be parsed.");
                         }
                     }
-                    else if (inputContent[signLocation + 1].Equals(string.Empty) || inputContent[signLocation - 1].Equals(string.Empty))
+                    else if (inputContent[signLocation + 2].Equals(string.Empty) || inputContent[signLocation - 1].Equals(string.Empty))
                     {
                         Log.Error("UniversalUnixParser detected a faulty input at line " + signLocation + "within the document to be parsed.");
                     }

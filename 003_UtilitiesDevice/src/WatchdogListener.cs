@@ -49,8 +49,8 @@ namespace Utilities.Device
         {
             if (disposing)
             {
-                // The token source is not disposed, and the notify thread keeps running until Run
-                // cancels it.
+                // The notify thread ends here too when Run was never called.
+                cancelNotifyTokenSource.Cancel();
                 exitWaitHandle?.Dispose();
                 exitWaitHandle = null;
             }

@@ -172,15 +172,12 @@ namespace Utilities.Internal.Shared
                 throw new ArgumentException("string is null or empty", "file");
             }
 
-            // Save deletes first and then writes, so if serialization fails partway the old file
-            // is gone and a truncated new file may be left behind.
+            // Save writes a temporary file and puts it in place of the old one only once
+            // serialization has succeeded.
             lock (syncLock)
             {
                 FileInfo fileInfo = new FileInfo(file);
-                if (fileInfo.Exists)
-                {
-                    fileInfo.Delete();
-                }
+                string tempFile = file + ".tmp";
 
                 var XMLWriterSettings = new XmlWriterSettings();
                 XMLWriterSettings.Encoding = System.Text.Encoding.UTF8;
@@ -192,15 +189,17 @@ namespace Utilities.Internal.Shared
                 XmlWriter xw = null;
                 try
                 {
-                    // Serialize failures surface as InvalidOperationException and are dropped, so
-                    // Save gives the caller no sign that nothing usable was written.
-                    xw = XmlWriter.Create(file, XMLWriterSettings);
+                    // Serialize failures surface as InvalidOperationException and reach the caller.
+                    xw = XmlWriter.Create(tempFile, XMLWriterSettings);
                     var xs = new XmlSerializer(valueToSave.GetType());
                     xs.Serialize(xw, valueToSave);
                 }
                 catch (InvalidOperationException)
                 {
-                    // Catch any internal exception and don't really handle it.
+                    // The partial temporary file is dropped; the old file stays.
+                    xw.Close();
+                    File.Delete(tempFile);
+                    throw;
                 }
                 finally
                 {
@@ -211,6 +210,13 @@ namespace Utilities.Internal.Shared
                         xw.Close();
                     }
                 }
+
+                if (fileInfo.Exists)
+                {
+                    fileInfo.Delete();
+                }
+
+                File.Move(tempFile, file);
             }
         }
     }
