@@ -14,14 +14,24 @@ namespace Tests
     public class FirmwareShellTests
     {
         /// <summary>
-        /// A valid one-block EDID: manufacturer "MTX", product 0x1234, digital input.
+        /// A valid EDID: manufacturer "MTX", product 0x1234, digital input, and extension blocks
+        /// tagged 2 with a 5 in their byte 126.
         /// </summary>
-        private static byte[] EdidBytes()
+        private static byte[] EdidBytes(int blocks = 1)
         {
-            var bytes = new byte[128];
+            var bytes = new byte[128 * blocks];
             new byte[] { 0, 255, 255, 255, 255, 255, 255, 0, 0x36, 0x98, 0x12, 0x34 }.CopyTo(bytes, 0);
             bytes[20] = 0x80;
-            bytes[127] = (byte)(256 - bytes.Take(127).Sum(b => b) % 256);
+            bytes[126] = (byte)(blocks - 1);
+            for (int block = 0; block < blocks; block++)
+            {
+                if (block > 0)
+                {
+                    bytes[block * 128] = 2;
+                    bytes[block * 128 + 126] = 5;
+                }
+                bytes[block * 128 + 127] = (byte)(256 - bytes.Skip(block * 128).Take(127).Sum(b => b) % 256);
+            }
             return bytes;
         }
 
@@ -42,9 +52,21 @@ namespace Tests
             Assert.True(edid != new Edid(EdidBytes(), 2, true));
             Assert.Equal(edid.EdidData, new Edid(edid.EdidData).EdidData);
 
+            // A number too large for a two-letter serial leaves the EDID as it was.
+            edid = new Edid(EdidBytes());
+            edid.UpdateEdidSerialNumber("AB200000");
+            Assert.Equal(EdidBytes(), edid.EdidData);
+
+            // Cut to two blocks, the base block counts one extension and the kept one is intact.
+            byte[] cut = new Edid(EdidBytes(4), 2).EdidData;
+            Assert.Equal(1, cut[126]);
+            Assert.Equal(EdidBytes(4).Skip(128).Take(128), cut.Skip(128));
+
             byte[] broken = EdidBytes();
             broken[127]++;
             Assert.Throws<FileLoadException>(() => new Edid(broken));
+            File.Move(file, file + ".txt");
+            Assert.Throws<FileLoadException>(() => new Edid(file + ".txt"));
         }
 
         [Fact]
@@ -70,6 +92,9 @@ namespace Tests
             Assert.False(deviceLock.Lock("192.0.2.8"));
             Assert.True(deviceLock.Lock("192.0.2.8", true));
             Assert.Equal("192.0.2.8", deviceLock.LockAddress);
+            // Forty minutes old, the lock is still within its hour.
+            File.SetLastWriteTime(shell.Root + "/rw/lock", DateTime.Now.AddMinutes(-40));
+            Assert.False(deviceLock.IsAvailbleToMe("192.0.2.7"));
 
             deviceLock.Unlock();
             Assert.False(deviceLock.IsLocked);
@@ -89,12 +114,14 @@ namespace Tests
             Assert.Equal("AB10001", info.GetValueFromCombinedPersistentInfo("SerialNumber"));
             Assert.Equal("5.0", info.GetValueFromCombinedPersistentInfo("fpga"));
 
+            // Entries written since, such as FPGA2, are kept.
+            shell["/rw/firmware/info3.gg"] += "FPGA2=1.0\n";
             info.SetComponentVersion("Fpga", "5.1");
             info.CommitChangesToFile();
-            Assert.Equal("SV2=1.0.0\nFPGA=5.1\n", shell["/rw/firmware/info3.gg"]);
+            Assert.Equal("FPGA2=1.0\nSV2=1.0.0\nFPGA=5.1\n", shell["/rw/firmware/info3.gg"]);
 
             info.DeleteComponentEntry("FPGA");
-            Assert.Equal("SV2=1.0.0\n", shell["/rw/firmware/info3.gg"]);
+            Assert.Equal("FPGA2=1.0\nSV2=1.0.0\n", shell["/rw/firmware/info3.gg"]);
 
             var given = new DevicePersistentInfoUpdater(new List<MatroxSv2Device.NameValuePair> { new MatroxSv2Device.NameValuePair("HardwareVersion", "3") });
             Assert.Equal("3", given.GetValueFromCombinedPersistentInfo("HardwareVersion"));
@@ -119,6 +146,31 @@ namespace Tests
             Assert.Equal("0\n", shell["/sys/class/gpio/gpio16/value"]);
 
             Assert.Equal(expected.EdidData, firmware.GetEdid());
+        }
+
+        [Fact]
+        public void PackageFilesAreValidatedInTheirOwnFolder()
+        {
+            var components = new MatroxSv2FirmwareComponents();
+            var packages = new List<MatroxSv2FirmwareComponents.UpdatePackageContents>();
+            string md5 = string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.ASCII.GetBytes("first")).Select(b => b.ToString("x2")));
+            foreach (string content in new[] { "first", "other" })
+            {
+                string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+                File.WriteAllText(folder + "app.bin", content);
+                File.WriteAllText(folder + "app.xml", "<Package><ProductIdentifier>P1</ProductIdentifier><Firmware><PrimaryComponent /><Name>SV2</Name><Version>1</Version>" +
+                    "<File>app.bin</File><Size>5</Size><MD5>" + md5 + "</MD5></Firmware></Package>");
+                packages.Add(components.ReadContentsFile(folder).Single());
+            }
+            string first = Path.GetDirectoryName(packages[0].FileLock.Name) + "/", second = Path.GetDirectoryName(packages[1].FileLock.Name) + "/";
+
+            // A support file without its MD5 fails, and the next validation still runs.
+            packages[0].SupportFileList.Add(new MatroxSv2FirmwareComponents.SupportFile { Name = "app.bin", Size = 5 });
+            Assert.ThrowsAny<Exception>(() => components.ValidateComponents(first, packages[0], null));
+            packages[0].SupportFileList.Clear();
+            Assert.True(components.ValidateComponents(first, packages[0], null));
+            // The same name in another folder is checked on its own.
+            Assert.False(components.ValidateComponents(second, packages[1], null));
         }
 
         private static MatroxSv2FirmwareComponents.UpdatePackageContents Package(string folder)
@@ -171,6 +223,26 @@ namespace Tests
 
             Assert.Equal(UpdateReturnState.UpdateNotRequired, Firmware(shell, "2", messages).CanUpdate(Package(folder), UpdateParameters.Default));
             Assert.Equal(UpdateReturnState.DeviceCannotBeUpdated, Firmware(shell, "4", messages).CanUpdate(Package(folder), UpdateParameters.Default));
+
+            // On a partition that cannot be mounted, the update stops as failed.
+            shell["/rw/firmware/info3.gg"] = "APP=1.0\n";
+            shell["/etc/app-version"] = "1.0\n";
+            package = Package(folder);
+            package.FirmwareComponentList[0].Path = "p4";
+            File.Copy(folder + "app.tar.gz", shell.Root + "/tmp/firmwareupdate/app.tar.gz");
+            firmware = Firmware(shell, "2", messages);
+            Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(package, UpdateParameters.Default));
+            Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, firmware.PerformUpdate(package, UpdateParameters.Default, false));
+
+            // So does a partition that cannot be made on a disk the device did not boot from.
+            folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+            File.WriteAllText(folder + "disk.xml", "<Package><ProductIdentifier>P100</ProductIdentifier><MaximumHardwareVersion>3</MaximumHardwareVersion><DevicePath>/dev/sda</DevicePath>" +
+                "<Partition><PrimaryComponent /><Name>DATA</Name><Group>SV2</Group><Version>100</Version><Path>1</Path></Partition></Package>");
+            shell["/dev/sda"] = "";
+            package = new MatroxSv2FirmwareComponents().ReadContentsFile(folder).Single();
+            firmware = Firmware(shell, "2", messages);
+            Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(package, UpdateParameters.Default));
+            Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, firmware.PerformUpdate(package, UpdateParameters.Default, false));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Sv2Updater;
 using Xunit;
@@ -20,6 +21,9 @@ namespace Tests
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10002"));
             Assert.Equal(new[] { "Unsupported", null, "False" }, Describe(window, "AB10003"));
             Assert.Equal(new[] { "Detection failed", null, "False" }, Describe(window, "DEVICE 4"));
+            // A message without a percentage changes the status text alone.
+            ((ProgressTracker)typeof(FirmwareUpdaterUI).GetField("progressTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window)).UpdateItem("AB10003", -1, "Rebooting");
+            Cards.WaitFor(() => Cards.Row(window, "AB10003").StatusText == "Rebooting");
             Cards.Dispose(window);
         }
 
@@ -63,9 +67,10 @@ namespace Tests
         [Fact]
         public void NextUpdatesTheSelectedCardsAndLogsEachCard()
         {
-            var cards = new Cards(Cards.Card(1, more: "FPGA=1"), Cards.Card(2, more: "fail"));
+            // The third card refuses to start its update.
+            var cards = new Cards(Cards.Card(1, more: "FPGA=1"), Cards.Card(2, more: "fail"), Cards.Card(3, more: "refuse"));
             File.Delete("/tmp/AB10001.log");
-            FirmwareUpdaterUI window = cards.OpenWindow(2);
+            FirmwareUpdaterUI window = cards.OpenWindow(3);
             var next = Cards.Find<Button>(window, "buttonUpdate");
 
             next.PerformClick();
@@ -75,13 +80,14 @@ namespace Tests
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10001"));
             Assert.Equal(new[] { "Update failed", "1.0.0", "False" }, Describe(window, "AB10002"));
             Assert.True(Cards.Row(window, "AB10002").UpdateError);
+            Assert.Equal(new[] { "Update failed", "1.0.0", "False" }, Describe(window, "AB10003"));
             string log = File.ReadAllText("/tmp/AB10001.log");
             Assert.Contains("Firmware version 1.0.0 requires an update.", log);
             Assert.Contains("Updated", log);
             Cards.Dispose(window);
 
             // The card now reports the package's versions.
-            window = cards.OpenWindow(2);
+            window = cards.OpenWindow(3);
             Assert.Equal(new[] { "Updated", "2.0.0", "False" }, Describe(window, "AB10001"));
             Cards.Dispose(window);
 

@@ -7,6 +7,9 @@
  *   <tag>=<value>       one line per tag, returned in this order (ProductName, SerialNumber,
  *                       PcbNumber, SubsysID, Manufacturer, HardwareVersion, one per component)
  *   fail                optional: the card fails its update
+ *   refuse              optional: the card refuses to start its update
+ *
+ * After Connect, UpdateClient_GetFirstTag starts the tags and UpdateClient_GetNextTag goes on.
  *
  * What a card changes lives beside that file: <file>.<BUS>.register (its CRTC3_ECO register, read
  * by the Sv2Cmd stand-in), <file>.<BUS>.versions (component versions after an update) and
@@ -27,7 +30,7 @@ typedef unsigned int (*update_callback)(unsigned int device, unsigned int event,
 
 struct card {
     unsigned int bus, id;
-    int fail, tag_count;
+    int fail, refuse, tag_count;
     char tags[MAX_TAGS][LINE];
 };
 
@@ -75,6 +78,8 @@ static int read_cards(struct card *cards)
             count++;
         } else if (count > 0 && strcmp(line, "fail") == 0) {
             cards[count - 1].fail = 1;
+        } else if (count > 0 && strcmp(line, "refuse") == 0) {
+            cards[count - 1].refuse = 1;
         } else if (count > 0 && strchr(line, '=')) {
             set_tag(&cards[count - 1], line);
         }
@@ -187,7 +192,7 @@ static void *run_update(void *argument)
     send_message(index, "Writing (100%)");
     if (card.fail) {
         write_register(card.bus, "0xE0000000");
-        send_message(index, "Update FAILED");
+        send_message(index, "Update FAILED (flash write error)");
     } else {
         install_package_versions(card.bus);
         write_register(card.bus, "0xC0000000");
@@ -207,7 +212,7 @@ int Connect(unsigned int index, update_callback callback, void *context)
     if (index >= MAX_CARDS || !get_card(index, &card))
         return STATUS_FAIL;
     callbacks[index] = callback;
-    next_tag[index] = 0;
+    next_tag[index] = -1;
     return STATUS_OK;
 }
 
@@ -229,7 +234,7 @@ int UpdateClient_GetBoardInformation(unsigned int index, unsigned int *bus, unsi
 int UpdateClient_GetNextTag(unsigned int index, unsigned short *tag, unsigned int *size, char **data)
 {
     struct card card;
-    if (!get_card(index, &card) || next_tag[index] >= card.tag_count)
+    if (next_tag[index] < 0 || !get_card(index, &card) || next_tag[index] >= card.tag_count)
         return STATUS_FAIL;
     *tag = (unsigned short)next_tag[index];
     snprintf(tag_text[index], LINE, "%s", card.tags[next_tag[index]++]);
@@ -279,7 +284,7 @@ int UpdateClient_DoUpdate(unsigned int index, unsigned int parameters)
 {
     struct card card;
     pthread_t thread;
-    if (!get_card(index, &card) || pthread_create(&thread, NULL, run_update, (void *)(size_t)index) != 0)
+    if (!get_card(index, &card) || card.refuse || pthread_create(&thread, NULL, run_update, (void *)(size_t)index) != 0)
         return STATUS_FAIL;
     pthread_detach(thread);
     return STATUS_OK;

@@ -80,7 +80,7 @@ namespace Matrox
 				}
 
 				////////////////////////////////////////////////////////////////////
-				// If there is an old lock expire it in 1/2 hour                  //
+				// If there is an old lock expire it after lockExpirationMinutes   //
 				////////////////////////////////////////////////////////////////////
 				if (lockValue != string.Empty) // if there is a lock ...
 				{
@@ -100,10 +100,10 @@ namespace Matrox
 								long lastAccessTime = Convert.ToInt64(localOutput[0]);
 								long currentTime = Convert.ToInt64(localOutput[1]);
 								long elapsedTime = currentTime - lastAccessTime;
-								// The limit is lockExpirationMinutes * 30 seconds, so the default
-								// 60 gives 1800 s (half an hour). A clock earlier than the file
+								// The limit is lockExpirationMinutes * 60 seconds, so the default
+								// 60 gives 3600 s (an hour). A clock earlier than the file
 								// time also counts as expired.
-								expired = currentTime < lastAccessTime || elapsedTime > lockExpirationMinutes * 30L;
+								expired = currentTime < lastAccessTime || elapsedTime > lockExpirationMinutes * 60L;
 							}
 							catch
 							{

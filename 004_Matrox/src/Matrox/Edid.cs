@@ -23,8 +23,7 @@ namespace Matrox
         /// <param name="requireDigitalEdid">Require DVI Edid</param>
         public Edid(string edidFilePath, int maximumBlockCount = 0, bool padEmptyBlocks = false, bool requireDigitalEdid = false)
         {
-            // The extension tests below ignore case; a file with neither extension passes without
-            // loading, leaving edidData null.
+            // The extension tests below ignore case; a file with neither extension is refused.
             if (File.Exists(edidFilePath) == true)
             {
                 this.edidData = null;
@@ -51,6 +50,10 @@ namespace Matrox
                     {
                         throw new FileLoadException("File does not contain a valid EDID structure: " + edidFilePath);
                     }
+                }
+                else
+                {
+                    throw new FileLoadException("File is neither a .bin nor a .dat EDID file: " + edidFilePath);
                 }
             }
             else
@@ -208,8 +211,7 @@ namespace Matrox
                         // 3-character byte
                         char[] chars = serialNumber.Substring(0, 3).ToCharArray();
                         // Each letter takes five bits from bit 27 down ('A' is 0), so the numeric
-                        // tail must fit below bit 17 (under 131072) or it adds into the letter
-                        // bits.
+                        // tail must fit below bit 17 (under 131072).
                         bits += ((uint)chars[0] - 65) << 27;
                         bits += ((uint)chars[1] - 65) << 22;
                         bits += ((uint)chars[2] - 65) << 17;
@@ -224,7 +226,13 @@ namespace Matrox
                         // 4063232 is 31 << 17, filling the third letter slot with 31, a value no
                         // letter A to Z can produce, which marks a two-letter serial.
                         bits += 4063232;
-                        bits += Convert.ToUInt32(serialNumber.Substring(2));
+                        uint number = Convert.ToUInt32(serialNumber.Substring(2));
+                        // A larger number would run into the marker and letter bits.
+                        if (number > 131071)
+                        {
+                            throw new OverflowException("The number of a two-letter serial number must be under 131072");
+                        }
+                        bits += number;
                     }
 
                     // The serial field is stored little-endian in bytes 12 to 15.
@@ -304,13 +312,13 @@ namespace Matrox
 
             if (copySize < edidDataBytes.Length)
             {
-                // When truncating, the last kept block must already be valid before it is changed.
-                if (this.ValidateCheckSum(copySize - EdidBlockSize) == true)
+                // When truncating, the base block must already be valid before it is changed.
+                if (this.ValidateCheckSum(0) == true)
                 {
-                    // Byte 126 of the last kept block is the extension count; clearing it says no
-                    // blocks follow, so the checksum is recomputed.
-                    this.edidData[copySize - 2] = 0;
-                    this.edidData[copySize - 1] = this.GetCheckSum(copySize - EdidBlockSize);
+                    // Byte 126 of the base block is the extension count; it is set to the kept
+                    // extension blocks, so the checksum is recomputed.
+                    this.edidData[EdidChecksumOffset - 1] = (byte)(copySize / EdidBlockSize - 1);
+                    this.edidData[EdidChecksumOffset] = this.GetCheckSum(0);
                 }
                 else
                 {

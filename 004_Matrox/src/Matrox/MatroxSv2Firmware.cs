@@ -290,6 +290,7 @@ namespace Matrox
                     if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileName))
                     {
                         updateFileList.Add(firmwareComponent.UpdateFileName);
+                        totalFileSize += firmwareComponent.Size;
                         AddChildComponentFiles(updateFileList, firmwareComponent, sourceFolder, ref totalFileSize);
                     }
                 }
@@ -2640,6 +2641,7 @@ namespace Matrox
                                     ProgressReport(
                                         -1,
                                         GetResource("ErrorMountFailed").Replace("%path%", devicePath + component.Path) + GetResource("ErrorUpdateCannotProceed"));
+                                    componentInstallFailed = true;
                                     return;
                                 }
                             }
@@ -3160,10 +3162,13 @@ namespace Matrox
                 {
                     if (!rootMountDevice.Contains(devicePath))
                     {
+                        // DismountPartition takes mountLocker itself.
+                        mountLocker.ExitWriteLock();
                         for (int i = 4; i >= 0; i--)
                         {
                             DismountPartition(partitionDeviceLocation + i.ToString(), 3);
                         }
+                        mountLocker.EnterWriteLock();
                     }
 
                     // Rewrite the partition table.

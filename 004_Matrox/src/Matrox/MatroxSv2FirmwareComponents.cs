@@ -436,61 +436,68 @@ namespace Matrox
             {
                 bool found = false;
                 validatedSupportFileCacheListLocker.EnterUpgradeableReadLock();
-                foreach (SupportFile validatedSupportFile in validatedSupportFileCacheList)
+                try
                 {
-                    if (validatedSupportFile.Name == supportFile.Name)
+                    foreach (SupportFile validatedSupportFile in validatedSupportFileCacheList)
                     {
-                        found = true;
-                        break;
-                    }
-                }
-                if (!found)
-                {
-                    if (File.Exists(sourceFolder + supportFile.Name))
-                    {
-                        supportFile.FileLock = new FileStream(sourceFolder + supportFile.Name, FileMode.Open, FileAccess.Read);
-
-                        long fileSize = 0;
-                        string fileMD5 = null;
-                        GetFileInfo(sourceFolder + supportFile.Name, out fileSize, out fileMD5);
-
-                        if (supportFile.Size == fileSize)
+                        // The same file of the same folder; a file of that name in another folder is checked anew.
+                        if (validatedSupportFile.FileLock.Name == Path.GetFullPath(sourceFolder + supportFile.Name))
                         {
-                            if (supportFile.MD5.ToLower() == fileMD5.ToLower())
+                            found = true;
+                            break;
+                        }
+                    }
+                    if (!found)
+                    {
+                        if (File.Exists(sourceFolder + supportFile.Name))
+                        {
+                            supportFile.FileLock = new FileStream(sourceFolder + supportFile.Name, FileMode.Open, FileAccess.Read);
+
+                            long fileSize = 0;
+                            string fileMD5 = null;
+                            GetFileInfo(sourceFolder + supportFile.Name, out fileSize, out fileMD5);
+
+                            if (supportFile.Size == fileSize)
                             {
-                                validatedSupportFileCacheListLocker.EnterWriteLock();
-                                validatedSupportFileCacheList.Add(supportFile);
-                                validatedSupportFileCacheListLocker.ExitWriteLock();
+                                if (supportFile.MD5.ToLower() == fileMD5.ToLower())
+                                {
+                                    validatedSupportFileCacheListLocker.EnterWriteLock();
+                                    validatedSupportFileCacheList.Add(supportFile);
+                                    validatedSupportFileCacheListLocker.ExitWriteLock();
+                                }
+                                else
+                                {
+                                    if (updateDelegate != null)
+                                    {
+                                        updateDelegate.Invoke(-1, "MD5 sum does not match for file: " + supportFile.Name + " MD5=" + fileMD5);
+                                    }
+                                    packageIsValid = false;
+                                }
                             }
                             else
                             {
                                 if (updateDelegate != null)
                                 {
-                                    updateDelegate.Invoke(-1, "MD5 sum does not match for file: " + supportFile.Name + " MD5=" + fileMD5);
+                                    updateDelegate.Invoke(-1, "Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
                                 }
                                 packageIsValid = false;
                             }
+
                         }
                         else
                         {
                             if (updateDelegate != null)
                             {
-                                updateDelegate.Invoke(-1, "Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
+                                updateDelegate.Invoke(-1, "Cannot find file: " + supportFile.Name);
                             }
                             packageIsValid = false;
                         }
-
-                    }
-                    else
-                    {
-                        if (updateDelegate != null)
-                        {
-                            updateDelegate.Invoke(-1, "Cannot find file: " + supportFile.Name);
-                        }
-                        packageIsValid = false;
                     }
                 }
-                validatedSupportFileCacheListLocker.ExitUpgradeableReadLock();
+                finally
+                {
+                    validatedSupportFileCacheListLocker.ExitUpgradeableReadLock();
+                }
                 if (!packageIsValid)
                 {
                     break;
@@ -505,64 +512,70 @@ namespace Matrox
                     {
                         bool found = false;
                         validatedComponentCacheListLocker.EnterUpgradeableReadLock();
-                        foreach (FirmwareComponent validatedComponent in validatedComponentCacheList)
+                        try
                         {
-                            if (validatedComponent.UpdateFileName == component.UpdateFileName)
+                            foreach (FirmwareComponent validatedComponent in validatedComponentCacheList)
                             {
-                                found = true;
-                                //Component already validated
-                                break;
-                            }
-                        }
-                        if (!found)
-                        {
-                            if (File.Exists(sourceFolder + component.UpdateFileName))
-                            {
-                                component.FileLock = new FileStream(sourceFolder + component.UpdateFileName, FileMode.Open, FileAccess.Read);
-
-                                if (!string.IsNullOrWhiteSpace(component.UpdateFileMD5))
+                                if (validatedComponent.FileLock.Name == Path.GetFullPath(sourceFolder + component.UpdateFileName))
                                 {
-                                    long fileSize = 0;
-                                    string fileMD5 = null;
-                                    GetFileInfo(sourceFolder + component.UpdateFileName, out fileSize, out fileMD5);
+                                    found = true;
+                                    //Component already validated
+                                    break;
+                                }
+                            }
+                            if (!found)
+                            {
+                                if (File.Exists(sourceFolder + component.UpdateFileName))
+                                {
+                                    component.FileLock = new FileStream(sourceFolder + component.UpdateFileName, FileMode.Open, FileAccess.Read);
 
-                                    if (component.Size == fileSize)
+                                    if (!string.IsNullOrWhiteSpace(component.UpdateFileMD5))
                                     {
-                                        if (component.UpdateFileMD5.ToLower() == fileMD5.ToLower())
+                                        long fileSize = 0;
+                                        string fileMD5 = null;
+                                        GetFileInfo(sourceFolder + component.UpdateFileName, out fileSize, out fileMD5);
+
+                                        if (component.Size == fileSize)
                                         {
-                                            validatedComponentCacheListLocker.EnterWriteLock();
-                                            validatedComponentCacheList.Add(component);
-                                            validatedComponentCacheListLocker.ExitWriteLock();
+                                            if (component.UpdateFileMD5.ToLower() == fileMD5.ToLower())
+                                            {
+                                                validatedComponentCacheListLocker.EnterWriteLock();
+                                                validatedComponentCacheList.Add(component);
+                                                validatedComponentCacheListLocker.ExitWriteLock();
+                                            }
+                                            else
+                                            {
+                                                if (updateDelegate != null)
+                                                {
+                                                    updateDelegate.Invoke(-1, "MD5 sum does not match for file: " + component.UpdateFileName + " MD5=" + fileMD5);
+                                                }
+                                                packageIsValid = false;
+                                            }
                                         }
                                         else
                                         {
                                             if (updateDelegate != null)
                                             {
-                                                updateDelegate.Invoke(-1, "MD5 sum does not match for file: " + component.UpdateFileName + " MD5=" + fileMD5);
+                                                updateDelegate.Invoke(-1, "Size does not match for file: " + component.UpdateFileName + " size=" + fileSize.ToString());
                                             }
                                             packageIsValid = false;
                                         }
                                     }
-                                    else
-                                    {
-                                        if (updateDelegate != null)
-                                        {
-                                            updateDelegate.Invoke(-1, "Size does not match for file: " + component.UpdateFileName + " size=" + fileSize.ToString());
-                                        }
-                                        packageIsValid = false;
-                                    }
                                 }
-                            }
-                            else
-                            {
-                                if (updateDelegate != null)
+                                else
                                 {
-                                    updateDelegate.Invoke(-1, "Cannot find file: " + component.UpdateFileName);
+                                    if (updateDelegate != null)
+                                    {
+                                        updateDelegate.Invoke(-1, "Cannot find file: " + component.UpdateFileName);
+                                    }
+                                    packageIsValid = false;
                                 }
-                                packageIsValid = false;
                             }
                         }
-                        validatedComponentCacheListLocker.ExitUpgradeableReadLock();
+                        finally
+                        {
+                            validatedComponentCacheListLocker.ExitUpgradeableReadLock();
+                        }
                         if (!packageIsValid)
                         {
                             break;
@@ -946,6 +959,7 @@ namespace Matrox
                                                 output.WriteLine(line);
                                             }
                                             output.Close();
+                                            fileType.Dispose();
                                             fileFound = true;
                                         }
                                         catch
@@ -1048,6 +1062,11 @@ namespace Matrox
                                     }
                                 }
                             }
+                        }
+                        else
+                        {
+                            // A package without a product identifier is dropped and its file released.
+                            updatePackage.FileLock.Close();
                         }
                     }
                 }

@@ -208,9 +208,16 @@ namespace Matrox
                 {
                     ReportUpdate(12, localizationResources.GetString("StartingUpdateProcess"));
 
-                    status = Sv2Updater.NativeMethods.UpdateClient_DoUpdate(deviceIndex, (uint)updateParameters);
-
+                    // Set before the start, so a message that comes at once is not lost.
+                    updateSuccess = false;
                     updateInProgress = true;
+                    status = Sv2Updater.NativeMethods.UpdateClient_DoUpdate(deviceIndex, (uint)updateParameters);
+                    // A start that fails sends no messages, so there is nothing to wait for.
+                    if (status != Sv2Updater.NativeMethods.UpdateStatus.Status_OK)
+                    {
+                        updateInProgress = false;
+                    }
+
                     // The native callback clears updateInProgress on success or failure. If
                     // neither message ever arrives, this loop never ends.
                     while (updateInProgress == true)
@@ -227,9 +234,11 @@ namespace Matrox
                     {
                         ReportUpdate(80, localizationResources.GetString("FinalizingUpdate"));
                         bool complete = false;
+                        int unknownReads = 0;
                         UpdateRegisterState updaterState;
                         // After the client reports success, the device's status register decides
-                        // the real outcome. This polls every 2 s with no time limit.
+                        // the real outcome. This polls every 2 s while the card is updating; five
+                        // minutes of unreadable register count as a failure.
                         while (!complete)
                         {
                             // Continue to check the status register once more
@@ -241,6 +250,15 @@ namespace Matrox
                                 updateSuccess = true;
                             }
                             else if (updaterState == UpdateRegisterState.UpdateFailed)
+                            {
+                                complete = true;
+                                updateSuccess = false;
+                            }
+                            else if (updaterState == UpdateRegisterState.Updating)
+                            {
+                                unknownReads = 0;
+                            }
+                            else if (++unknownReads == 150)
                             {
                                 complete = true;
                                 updateSuccess = false;
@@ -346,6 +364,8 @@ namespace Matrox
             if (status == Sv2Updater.NativeMethods.UpdateStatus.Status_OK)
             {
                 Connected = true;
+                status = Sv2Updater.NativeMethods.UpdateClient_GetFirstTag(deviceIndex, ref pTag, ref uiSize, ref hData);
+                dataInPTag = status == Sv2Updater.NativeMethods.UpdateStatus.Status_OK;
             }
             else if (status == Sv2Updater.NativeMethods.UpdateStatus.Status_FAIL)
             {
@@ -522,9 +542,9 @@ namespace Matrox
                         string response = Marshal.PtrToStringAnsi(hData);
                         if (!string.IsNullOrWhiteSpace(response))
                         {
-                            // Tags are "key:value" or "key=value". A tag with neither separator
-                            // would throw at [1].
-                            string[] stringArray = response.Split(new string[] { ":", "=" }, StringSplitOptions.None);
+                            // Tags are "key:value" or "key=value"; the value keeps any later
+                            // separator. A tag with neither separator would throw at [1].
+                            string[] stringArray = response.Split(new string[] { ":", "=" }, 2, StringSplitOptions.None);
                             string key = stringArray[0];
                             string value = stringArray[1];
 
@@ -703,6 +723,7 @@ namespace Matrox
                     response.Add(line);
                 }
             }
+            process.Dispose();
         }
 
         /// <summary>
@@ -723,7 +744,11 @@ namespace Matrox
                         string[] stringArray = text.Split(new char[] { '(' });
                         text = stringArray[0];
                         stringArray = stringArray[stringArray.Length - 1].Split(new char[] { '%' });
-                        percentComplete = Convert.ToInt32(stringArray[0]);
+                        // A bracketed note without a number keeps -1.
+                        if (!int.TryParse(stringArray[0], out percentComplete))
+                        {
+                            percentComplete = -1;
+                        }
                     }
                     // Percentages are forwarded only after the "update required" message; before
                     // that, progress is shown as -1.

@@ -55,8 +55,8 @@ namespace Sv2Updater
 		public delegate void DeviceLocated(Device device);
 
 		/// <summary>
-		/// Private to require instances of DeviceLocater to be derived from DeviceLocater
+		/// Protected to require instances of DeviceLocater to be derived from DeviceLocater
 		/// </summary>
-		private DeviceLocater() { }
+		protected DeviceLocater() { }
 	}
 }

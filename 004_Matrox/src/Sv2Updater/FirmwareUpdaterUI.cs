@@ -532,6 +532,8 @@ namespace Sv2Updater
                     else
                     {
                         MatroxSv2FirmwareComponents.UpdatePackageContents fileContents = null;
+                        // The /id= identity, or an unbranded match below, applies to this device alone.
+                        string forceIdentifier = this.forceIdentifier;
                         // An unbranded identifier has the form "PCB:SUBSYS". The PCB number is
                         // matched as a prefix, and the subsystem ID must match exactly.
                         foreach (MatroxSv2FirmwareComponents.UpdatePackageContents contentsTemp in FileContentsList)
@@ -541,9 +543,9 @@ namespace Sv2Updater
                                 string[] subsysPcbTemp = contentsTemp.UnbrandedProductIdentifier.Split(':');
                                 if (productInformation.PcbNumber.StartsWith(subsysPcbTemp[0]) && productInformation.SubsysID == subsysPcbTemp[1])
                                 {
-                                    // forceIdentifier and updateParameters are form fields shared
-                                    // by all detection threads, so a match here also applies to
-                                    // every device handled after it.
+                                    // updateParameters is a form field shared by all detection
+                                    // threads, so the forced PAR file update applies to every
+                                    // device handled after it.
                                     forceIdentifier = contentsTemp.UnbrandedProductIdentifier;
                                     updateParameters |= UpdateParameters.ForceParFileUpdate;
                                     break;
@@ -656,9 +658,9 @@ namespace Sv2Updater
                             progressTracker.AddItem(device.SerialNumber, thisDevice, fileContents);
 
                             //If we detect a device with the same serial number as a log, remove the log file
-                            if (File.Exists(device.SerialNumber + ".log"))
+                            if (File.Exists(persistentLogFolder + device.SerialNumber + ".log"))
                             {
-                                File.Delete(device.SerialNumber + ".log");
+                                File.Delete(persistentLogFolder + device.SerialNumber + ".log");
                             }
 
                             //Log identification and temperature sensor information
@@ -1016,6 +1018,7 @@ namespace Sv2Updater
                         {
                             ZipFile zip = new ZipFile(compressedFile);
                             zip.ExtractAll(sourceFolder);
+                            zip.Dispose();
                         }
                         catch (Exception)
                         {

@@ -24,16 +24,17 @@ namespace Sv2Updater
             {
                 WindowsFormsLoader.Load(commandLine);
             }
-            catch
+            catch (Exception exception)
             {
                 System.Console.WriteLine("");
                 System.Console.WriteLine("Matrox PCIe Device Updater");
                 System.Console.WriteLine("Copyright (c) 2016 Matrox Graphics Inc.");
                 System.Console.WriteLine("");
-                System.Console.WriteLine("An error occurred while attempting to load the user interface.");
+                System.Console.WriteLine("An error occurred while attempting to load the user interface: " + exception.Message);
                 System.Console.WriteLine("PciUpdater.exe requires mono, to install it, run this command:");
                 System.Console.WriteLine("sudo apt-get install mono-complete");
                 System.Console.WriteLine("");
+                Environment.ExitCode = 1;
             }
         }
         #endregion Public Methods

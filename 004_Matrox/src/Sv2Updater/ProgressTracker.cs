@@ -248,7 +248,7 @@ namespace Sv2Updater
                         }
 
                         // Update status text.
-                        if (false == string.IsNullOrWhiteSpace(statusText) && 100 == percentComplete)
+                        if (false == string.IsNullOrWhiteSpace(statusText))
                         {
                             deviceProgressIndicatorControl.StatusText = statusText;
                         }

@@ -389,12 +389,12 @@ namespace Utilities.Device
 
 					// Write the component information to the device firmware folder
 					var filePath2 = filePath + Info3File;
-					firmware.RunCommand("cat " + filePath2, out response);
+					firmware.RunCommand("cat " + filePath2 + " ; echo $?", out response);
 					// Queued before the rewrite, so the file is deleted and then rebuilt from the
 					// kept lines plus current PersistentInfo3.
 					commands.Add("rm " + filePath + "info3.gg >& /dev/null");   // we no longer use the unalterable info3 file located in the mounted file system
-					// cat here has no echo $?, so the last line is file content, not a status;
-					// kept lines are appended only if that line is "0".
+					// The shell status from echo $? is the last line; kept lines are appended only
+					// if that line is "0".
 					if (response[response.Count - 1] == "0")
 					{
 						response.RemoveAt(response.Count - 1);
@@ -405,7 +405,7 @@ namespace Utilities.Device
 							foreach (var kvp in PersistentInfo3)
 							{
 								//delete the entries we may have changed
-								if (line.StartsWith(kvp.Key))
+								if (line.StartsWith(kvp.Key + "="))
 								{
 									found = true;
 									break;
