@@ -148,29 +148,35 @@ namespace Tests
             Assert.Equal(expected.EdidData, firmware.GetEdid());
         }
 
+        private static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+        }
+
         [Fact]
         public void PackageFilesAreValidatedInTheirOwnFolder()
         {
             var components = new MatroxSv2FirmwareComponents();
             var packages = new List<MatroxSv2FirmwareComponents.UpdatePackageContents>();
+            var folders = new List<string>();
             string md5 = string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.ASCII.GetBytes("first")).Select(b => b.ToString("x2")));
             foreach (string content in new[] { "first", "other" })
             {
-                string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+                string folder = NewFolder();
+                folders.Add(folder);
                 File.WriteAllText(folder + "app.bin", content);
                 File.WriteAllText(folder + "app.xml", "<Package><ProductIdentifier>P1</ProductIdentifier><Firmware><PrimaryComponent /><Name>SV2</Name><Version>1</Version>" +
                     "<File>app.bin</File><Size>5</Size><MD5>" + md5 + "</MD5></Firmware></Package>");
                 packages.Add(components.ReadContentsFile(folder).Single());
             }
-            string first = Path.GetDirectoryName(packages[0].FileLock.Name) + "/", second = Path.GetDirectoryName(packages[1].FileLock.Name) + "/";
 
             // A support file without its MD5 fails, and the next validation still runs.
             packages[0].SupportFileList.Add(new MatroxSv2FirmwareComponents.SupportFile { Name = "app.bin", Size = 5 });
-            Assert.ThrowsAny<Exception>(() => components.ValidateComponents(first, packages[0], null));
+            Assert.ThrowsAny<Exception>(() => components.ValidateComponents(folders[0], packages[0], null));
             packages[0].SupportFileList.Clear();
-            Assert.True(components.ValidateComponents(first, packages[0], null));
+            Assert.True(components.ValidateComponents(folders[0], packages[0], null));
             // The same name in another folder is checked on its own.
-            Assert.False(components.ValidateComponents(second, packages[1], null));
+            Assert.False(components.ValidateComponents(folders[1], packages[1], null));
         }
 
         private static MatroxSv2FirmwareComponents.UpdatePackageContents Package(string folder)
@@ -208,7 +214,7 @@ namespace Tests
             var shell = new DeviceShell("/etc/device", "/rw/firmware", "/proc", "/tmp/firmwareupdate", "/dev");
             shell["/dev/mmcblk0"] = "";
             shell["/etc/app-version"] = "1.0\n";
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+            string folder = NewFolder();
             var messages = new List<string>();
             MatroxSv2Firmware firmware = Firmware(shell, "2", messages);
             MatroxSv2FirmwareComponents.UpdatePackageContents package = Package(folder);
@@ -235,7 +241,7 @@ namespace Tests
             Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, firmware.PerformUpdate(package, UpdateParameters.Default, false));
 
             // So does a partition that cannot be made on a disk the device did not boot from.
-            folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName + "/";
+            folder = NewFolder();
             File.WriteAllText(folder + "disk.xml", "<Package><ProductIdentifier>P100</ProductIdentifier><MaximumHardwareVersion>3</MaximumHardwareVersion><DevicePath>/dev/sda</DevicePath>" +
                 "<Partition><PrimaryComponent /><Name>DATA</Name><Group>SV2</Group><Version>100</Version><Path>1</Path></Partition></Package>");
             shell["/dev/sda"] = "";
