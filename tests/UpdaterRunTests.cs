@@ -90,8 +90,7 @@ namespace Tests
             var cards = new Cards(Cards.Card(1));
             File.WriteAllText(cards.Folder + "package.zip", "not a zip");
             string[] earlier = Windows("^OK$");
-            Process updater = cards.Start("/g /zip=package.zip");
-            ClickUntilExit(updater, "^OK$", earlier);
+            Process updater = ClickUntilExit(cards, "/g /zip=package.zip", "^OK$", earlier);
             Assert.Equal(1, updater.ExitCode);
             Assert.False(cards.Updated(1));
         }
@@ -127,8 +126,7 @@ namespace Tests
             var cards = new Cards(Cards.Card(1));
             File.Delete("/tmp/AB10001.log");
             string[] earlier = Windows("^Cancel$");
-            Process updater = cards.Start("");
-            ClickUntilExit(updater, "^Cancel$", earlier);
+            Process updater = ClickUntilExit(cards, "", "^Cancel$", earlier);
             Assert.Contains("Update required", File.ReadAllText("/tmp/AB10001.log"));
             Assert.Equal(1, updater.ExitCode);
         }
@@ -146,18 +144,30 @@ namespace Tests
         }
 
         /// <summary>
-        /// Clicks the new button of that text, once the window takes clicks, until the updater ends.
+        /// Starts the updater and clicks the new button of that text until the updater ends. Under
+        /// Mono and Xvfb, a window now and then takes no mouse click from its start on, though it
+        /// still takes keys; such a start is killed and made again, three starts at most.
         /// </summary>
-        internal static void ClickUntilExit(Process updater, string button, string[] earlier)
+        internal static Process ClickUntilExit(Cards cards, string arguments, string button, string[] earlier)
         {
-            for (int i = 0; i < 60 && !updater.WaitForExit(1000); i++)
+            for (int start = 1; ; start++)
             {
-                foreach (string window in Windows(button).Except(earlier))
+                Process updater = cards.Start(arguments);
+                for (int i = 0; i < 60 && !updater.WaitForExit(1000); i++)
                 {
-                    Xdotool("mousemove --window " + window + " 5 5 click 1");
+                    foreach (string window in Windows(button).Except(earlier))
+                    {
+                        Xdotool("mousemove --window " + window + " 5 5 click 1");
+                    }
                 }
+                if (updater.HasExited || start == 3)
+                {
+                    Assert.True(updater.HasExited);
+                    return updater;
+                }
+                updater.Kill();
+                updater.WaitForExit();
             }
-            Assert.True(updater.HasExited);
         }
 
         private static string[] Windows(string name)

@@ -92,8 +92,7 @@ namespace Tests
             Cards.Dispose(window);
 
             // Run as a program, Next and then Close end it with the failed card's exit code.
-            Process updater = cards.Start("");
-            UpdaterRunTests.ClickUntilExit(updater, "^(Next|Close)", new string[0]);
+            Process updater = UpdaterRunTests.ClickUntilExit(cards, "", "^(Next|Close)", new string[0]);
             Assert.Equal(1, updater.ExitCode);
         }
 
