@@ -435,13 +435,14 @@ namespace Matrox
             foreach (SupportFile supportFile in updatePackage.SupportFileList)
             {
                 bool found = false;
+                // The same file of the same folder; a file of that name in another folder is checked anew.
+                string fullPath = Path.GetFullPath(sourceFolder + supportFile.Name);
                 validatedSupportFileCacheListLocker.EnterUpgradeableReadLock();
                 try
                 {
                     foreach (SupportFile validatedSupportFile in validatedSupportFileCacheList)
                     {
-                        // The same file of the same folder; a file of that name in another folder is checked anew.
-                        if (validatedSupportFile.FileLock.Name == Path.GetFullPath(sourceFolder + supportFile.Name))
+                        if (validatedSupportFile.FileLock.Name == fullPath)
                         {
                             found = true;
                             break;
@@ -511,12 +512,13 @@ namespace Matrox
                     if (!string.IsNullOrWhiteSpace(component.UpdateFileName) && !component.UpdateFileName.Contains("%"))
                     {
                         bool found = false;
+                        string fullPath = Path.GetFullPath(sourceFolder + component.UpdateFileName);
                         validatedComponentCacheListLocker.EnterUpgradeableReadLock();
                         try
                         {
                             foreach (FirmwareComponent validatedComponent in validatedComponentCacheList)
                             {
-                                if (validatedComponent.FileLock.Name == Path.GetFullPath(sourceFolder + component.UpdateFileName))
+                                if (validatedComponent.FileLock.Name == fullPath)
                                 {
                                     found = true;
                                     //Component already validated
