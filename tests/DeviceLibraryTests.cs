@@ -112,7 +112,7 @@ namespace Tests
         public void PersistentInfoTakesInfo3OverInfo2OverInfo1AndTheAlternates()
         {
             UseConnman();
-            string example = "mono " + Path.GetFullPath(Path.Combine(Stubs, "../003_UtilitiesDevice/example/bin/Debug/net48/Utilities.Device.Example.exe"));
+            string example = "mono " + Path.GetFullPath(Path.Combine(Stubs, "../UtilitiesDevice/example/bin/Debug/net48/Utilities.Device.Example.exe"));
             string output = OnDevicePaths(
                 "printf 'SerialNumber=AB123\\nProductName=First\\nPcbNumber=P1\\n' > /etc/device/info1.gg\n" +
                 "printf 'ProductName=Second\\nPcbNumber=P2\\nManufacturer=Maker\\n' > /rw/firmware/info2.gg\n" +
