@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The firmware logic as a caller drives it over a device's shell (M3).
+    /// The firmware logic as a caller drives it over a device's shell.
     /// </summary>
     public class FirmwareShellTests
     {
