@@ -94,7 +94,7 @@ namespace Matrox
                  Bytes 10-11: Product Code, written as hex.
                 */
 
-                int bits = ((int)edidData[8] << 8) | (int)edidData[9];
+                int bits = (edidData[8] << 8) | edidData[9];
                 // Each letter is five bits plus 64, so 1 gives 'A' and 26 gives 'Z'.
                 byte[] chars = new byte[3];
                 chars[0] = (byte)(((bits & 0x7C00) >> 10) + 64);

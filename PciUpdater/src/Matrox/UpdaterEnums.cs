@@ -29,12 +29,11 @@ namespace Matrox
     {
         Unknown        = 0,
         /// <summary>
-        /// Only the top bits are used: Updating is 0x80000000, UpdateComplete 0xC0000000 and
-        /// UpdateFailed 0xE0000000.
+        /// Only the top bits are used.
         /// </summary>
-        Updating       = 2147483648,
-        UpdateComplete = 3221225472,
-        UpdateFailed   = 3758096384
+        Updating       = 0x80000000,
+        UpdateComplete = 0xC0000000,
+        UpdateFailed   = 0xE0000000
     }
 
     public enum UpdateReturnState

@@ -56,7 +56,7 @@ namespace Sv2Updater
         /// The ratio is 500/320 = 1.5625. Showing the log multiplies the form height by it and
         /// hiding divides by it, so 320 becomes 500 and back again.
         /// </summary>
-        private const float HeightResizeRatio = (float)ExpandedHeight / (float)CollapsedHeight;
+        private const float HeightResizeRatio = (float)ExpandedHeight / CollapsedHeight;
 
         private IContainer components;
         private ProgressBar progressBar;
@@ -399,8 +399,7 @@ namespace Sv2Updater
             {
                 detectionThreadCount--;
             }
-            int detectionCount = detectionThreadCount;
-            UpdateControls(detectionCount);
+            UpdateControls(detectionThreadCount);
             detectionThreadCountLocker.ExitWriteLock();
         }
 
@@ -737,7 +736,7 @@ namespace Sv2Updater
         {
             // If no zero byte is found, the whole array is decoded. For example, {0x41, 0x42, 0,
             // 0x43} decodes only the first two bytes.
-            UInt32 i = 0;
+            int i;
             for (i = 0; i < stringBytes.Length; i++)
             {
                 if (stringBytes[i] == 0)
@@ -747,7 +746,7 @@ namespace Sv2Updater
             }
             // UTF8Encoding.Default is the static Encoding.Default reached through a derived class,
             // so it decodes with the system's ANSI code page, not UTF-8.
-            return UTF8Encoding.Default.GetString(stringBytes, 0, (int)i);
+            return UTF8Encoding.Default.GetString(stringBytes, 0, i);
         }
 
         private void backgroundWorkerAddDevices_DoWork(object sender, DoWorkEventArgs e)

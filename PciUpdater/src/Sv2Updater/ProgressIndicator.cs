@@ -177,7 +177,7 @@ namespace Sv2Updater
         /// <param name="state"></param>
         private void SetState(ProgressBarState state)
         {
-            NativeMethods.SendMessage(this.progressBar.Handle, ProgressIndicator.PBM_SETSTATE, new IntPtr((int)state), new IntPtr(0));
+            NativeMethods.SendMessage(this.progressBar.Handle, ProgressIndicator.PBM_SETSTATE, new IntPtr((int)state), IntPtr.Zero);
         }
         #endregion Private Methods
     }
